@@ -5,7 +5,7 @@ using System.Timers;
 
 namespace DeviceService.Helpers
 {
-    public abstract class SerialCommand
+    public abstract class SerialCommand : iSerialCommand
     {
         private Logger logger = LogManager.GetCurrentClassLogger();
         private System.Timers.Timer timer = new System.Timers.Timer();

@@ -1,0 +1,10 @@
+namespace ConfigurationService
+{
+    public enum barcodeScannerTypes
+    {
+        None,
+        Newland_FM430,
+        Motorola,
+        Jadak_JE223
+    }
+}

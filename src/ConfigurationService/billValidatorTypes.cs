@@ -1,0 +1,8 @@
+namespace ConfigurationService
+{
+    public enum billValidatorTypes
+    {
+        None,
+        MEIUnison
+    }
+}

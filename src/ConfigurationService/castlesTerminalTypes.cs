@@ -1,0 +1,8 @@
+namespace ConfigurationService
+{
+    public enum castlesTerminalTypes
+    {
+        None,
+        UPT1000
+    }
+}

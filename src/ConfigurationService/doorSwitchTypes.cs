@@ -1,0 +1,8 @@
+namespace ConfigurationService
+{
+    public enum doorSwitchTypes
+    {
+        mock,
+        ve1015234
+    }
+}

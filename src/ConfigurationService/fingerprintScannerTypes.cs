@@ -1,0 +1,8 @@
+namespace ConfigurationService
+{
+    public enum fingerprintScannerTypes
+    {
+        mock,
+        dp4500
+    }
+}

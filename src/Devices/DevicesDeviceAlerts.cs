@@ -1,0 +1,10 @@
+namespace DeviceService.Devices
+{
+    public enum DevicesDeviceAlerts
+    {
+        JammedBillDetected,
+        Cheated,
+        CashBoxRemoved,
+        CashBoxAttached
+    }
+}

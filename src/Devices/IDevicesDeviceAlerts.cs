@@ -1,0 +1,7 @@
+namespace DeviceService.Devices
+{
+    public enum IDevicesDeviceAlerts
+    {
+        DeviceAlert
+    }
+}

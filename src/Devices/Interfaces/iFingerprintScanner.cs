@@ -1,0 +1,9 @@
+using System;
+
+namespace DeviceService.Devices
+{
+    public interface iFingerprintScanner : iDevice
+    {
+        event EventHandler<FingerprintData> FingerprintScanned;
+    }
+}

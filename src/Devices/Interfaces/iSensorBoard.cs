@@ -1,0 +1,6 @@
+namespace DeviceService.Devices
+{
+    public interface iSensorBoard : iDevice
+    {
+    }
+}
