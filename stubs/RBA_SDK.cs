@@ -79,6 +79,8 @@ namespace RBA_SDK
 
         public static void Initialize()
         {
+            parameters.Clear();
+            tags.Clear();
         }
 
         public static void SetNotifyRbaConnected(NotifyHandler handler)
