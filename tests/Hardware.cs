@@ -36,12 +36,14 @@ namespace DeviceService.Tests
 
         public static bool WaitFor(Func<bool> condition, int milliseconds = 3000)
         {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < milliseconds)
+            for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < milliseconds; Thread.Sleep(20))
             {
-                Thread.Sleep(20);
+                if (condition())
+                {
+                    return true;
+                }
             }
-            return condition();
+            return false;
         }
     }
 

@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using DeviceService.Devices;
+using DPUruNet;
+using Xunit;
+
+namespace DeviceService.Tests
+{
+    public class DP4500Tests
+    {
+        [Fact]
+        public void GoodCaptureIsRaisedWithItsDataAndAPoorOneIsNot()
+        {
+            var reader = new Reader("U.are.U 4500", 500);
+            Reader.Attached.Add(reader);
+            var service = new DeviceService();
+            var scanner = FingerprintScanner.Factory(Hardware.Settings("DEVICES_FINGERPRINTSCANNER=dp4500"), service);
+            var scans = new List<FingerprintData>();
+            scanner.FingerprintScanned += (s, data) => scans.Add(data);
+            service.AddDevice(scanner);
+            service.StartAll();
+            try
+            {
+                var image = new byte[] { 1, 2, 3, 4 };
+                Assert.True(Hardware.WaitFor(() =>
+                {
+                    reader.PlaceFinger(image, Constants.CaptureQuality.DP_QUALITY_GOOD);
+                    return scans.Count > 0;
+                }));
+                var scan = Assert.Single(scans);
+                Assert.Equal(image, ((Fid)scan.Fid).Bytes);
+                Assert.Equal(image, ((Fmd)scan.Fmd).Bytes);
+
+                reader.PlaceFinger(new byte[] { 9 }, Constants.CaptureQuality.DP_QUALITY_POOR);
+                Assert.Single(scans);
+            }
+            finally
+            {
+                service.StopAll();
+                Reader.Attached.Remove(reader);
+            }
+        }
+    }
+}
