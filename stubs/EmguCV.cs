@@ -8,15 +8,11 @@ using Emgu.CV.CvEnum;
 
 namespace Emgu.CV
 {
-    public class Mat : IDisposable
+    public class Mat
     {
         public Size Size { get; set; }
 
         public Bitmap Bitmap => Size.IsEmpty ? null : new Bitmap(Size.Width, Size.Height);
-
-        public void Dispose()
-        {
-        }
     }
 
     public class VideoCapture : IDisposable

@@ -16,7 +16,6 @@ namespace MPOST
 
     public class Bill
     {
-        public string Country { get; set; }
         public double Value { get; set; }
     }
 
@@ -47,7 +46,7 @@ namespace MPOST
         public event EventHandler OnReturned;
         public event EventHandler OnStackedWithDocInfo;
 
-        public Bill[] BillValues { get; } = new[] { 1, 2, 5, 10, 20, 50, 100 }.Select(v => new Bill { Country = "USD", Value = v }).ToArray();
+        public Bill[] BillValues { get; } = new[] { 1, 2, 5, 10, 20, 50, 100 }.Select(v => new Bill { Value = v }).ToArray();
 
         public bool Connected { get; private set; }
         public bool AutoStack { get; set; }
