@@ -24,7 +24,7 @@ namespace DeviceService.Tests
         [Theory]
         [InlineData("Newland_FM430", @"USB\VID_1EAB&PID_1D06\1")]
         [InlineData("Motorola", @"USB\VID_05E0&PID_1701\1")]
-        [InlineData("Jadak_JE223", @"USB\VID_0C2E&PID_096A\14349B07A8")]
+        [InlineData("Jadak_JE223", @"USB\VID_0C2E&PID_096A\20571C03B2")]
         public void ScannerFromSettingsReadsTheCodeWrittenToItsPort(string setting, string deviceId)
         {
             using (var pair = new SerialPair("COM21"))

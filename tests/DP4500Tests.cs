@@ -32,6 +32,10 @@ namespace DeviceService.Tests
 
                 reader.PlaceFinger(new byte[] { 9 }, Constants.CaptureQuality.DP_QUALITY_POOR);
                 Assert.Single(scans);
+
+                Assert.True(scanner.Status());
+                Reader.Attached.Remove(reader);
+                Assert.False(scanner.Status());
             }
             finally
             {

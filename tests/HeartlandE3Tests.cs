@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using System.Threading.Tasks;
 using DeviceService.Devices;
 using Xunit;
@@ -39,6 +40,14 @@ namespace DeviceService.Tests
                 Assert.Equal("ENC2", card.Track2);
                 Assert.Equal(";4111********1111=2512?", card.Track2Masked);
                 Assert.Equal("KTB99", card.KeyTransmissionBlock);
+
+                pair.Send("\x02%B5500********0004^SPLIT/CARD^2612?|ENC3|x|;5500");
+                Thread.Sleep(200);
+                pair.Send("********0004=2612?|ENC4|5|6|7|8|KTB77|");
+                Assert.True(reads.TryTake(out card, 3000));
+                Assert.Equal("%B5500********0004^SPLIT/CARD^2612?", card.Track1Masked);
+                Assert.Equal("ENC4", card.Track2);
+                Assert.Equal("KTB77", card.KeyTransmissionBlock);
                 service.StopAll();
             }
         }

@@ -23,6 +23,7 @@ namespace DeviceService.Devices
         private const StopBits DefaultStopBits = StopBits.One;
 
         private bool isEnabled;
+        private string cardBuffer = string.Empty;
 
         public event EventHandler<CardData> CardRead;
         public event EventHandler<CardReadErrorTypes> CardReadError;
@@ -132,10 +133,13 @@ namespace DeviceService.Devices
 
                 if (isEnabled)
                 {
-                    string buffer = ASCIIEncoding.ASCII.GetString(data);
+                    string buffer = cardBuffer += ASCIIEncoding.ASCII.GetString(data);
                     logger.Info(string.Format("The {0} read: {1} bytes", deviceName, buffer.Length));
 
                     List<string> parts = buffer.Split('|').ToList();
+                    if (parts.Count <= 10)
+                        return; // the swipe's last field has not arrived yet
+                    cardBuffer = string.Empty;
                     var cardData = new CardData
                     {
                         Track1 = parts[1],

@@ -145,7 +145,7 @@ namespace DeviceService.Devices
 
             if (reader != null)
             {
-                status = reader.Status == null || reader.Status.Status != Constants.ReaderStatuses.DP_STATUS_READY;
+                status = reader.Status != null && reader.Status.Status == Constants.ReaderStatuses.DP_STATUS_READY;
             }
 
             return status;

@@ -28,7 +28,7 @@ namespace DeviceService.Devices
 
         public JadakJE223()
         {
-            var pnPDeviceId = @"USB\VID_0C2E&PID_096A\14349B07A8";
+            var pnPDeviceId = @"USB\VID_0C2E&PID_096A";
             var deviceInfo = DeviceService.FindPnPDevice("DeviceID", pnPDeviceId);
 
             if (deviceInfo.Any())
