@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using ConfigurationService;
 using DeviceService.Devices;
 using DeviceService.Helpers;
@@ -79,6 +81,32 @@ namespace DeviceService.Tests
             Assert.Equal("V1.0", Encoding.ASCII.GetString(next.GetResponse()));
             Assert.Null(unanswered.GetResponse());
             Assert.Equal(new[] { false }, unanswered.Results);
+        }
+
+        [Fact]
+        public void CommandsSubmittedFromSeveralThreadsAllRun()
+        {
+            runner.setCommandDelay(1);
+            var commands = Enumerable.Range(0, 400).Select(i => new Command("", 1)).ToList();
+
+            Parallel.ForEach(commands, new ParallelOptions { MaxDegreeOfParallelism = 4 }, runner.SubmitCommand);
+
+            Assert.True(Hardware.WaitFor(() => commands.All(c => c.Results.Count == 1), 15000));
+        }
+
+        [Fact]
+        public void RunnerStoppedDuringACommandRunsTheNextOneOnceStartedAgain()
+        {
+            runner.SubmitCommand(new Command("LONG", 5000));
+            Assert.Equal("LONG", Read(4));
+            runner.Stop();
+            runner.Start();
+
+            var next = new Command("INFO", 2000);
+            runner.SubmitCommand(next);
+            Assert.Equal("INFO", Read(4));
+            pair.Send("V1.0");
+            Assert.Equal("V1.0", Encoding.ASCII.GetString(next.GetResponse()));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace DeviceService.Helpers
 
         private SerialPort serialPort;
 
-        private Queue<iSerialCommand> commandQueue;
+        private ConcurrentQueue<iSerialCommand> commandQueue;
         private ConcurrentDictionary<string, RunnerCommand> runners;
 
         private CancellationTokenSource cts;
@@ -32,7 +32,7 @@ namespace DeviceService.Helpers
         {
             this.serialPort = serialPort;
 
-            commandQueue = new Queue<iSerialCommand>();
+            commandQueue = new ConcurrentQueue<iSerialCommand>();
             runners = new ConcurrentDictionary<string, RunnerCommand>();
 
             commandTimeout = new AutoResetEvent(false);
@@ -47,9 +47,8 @@ namespace DeviceService.Helpers
             {
                 if (currentCommand == null)
                 {
-                    if (commandQueue.Count > 0)
+                    if (commandQueue.TryDequeue(out var command))
                     {
-                        var command = commandQueue.Dequeue();
                         serialLogger.Debug($"CommandRunner => {command.GetType()} Queue {commandQueue.Count}");
                         ExecuteCommand(command);
                     }
@@ -91,6 +90,7 @@ namespace DeviceService.Helpers
             {
                 currentCommand.CommandComplete -= CurrentCommand_CommandComplete;
                 commandTimeout.Set();
+                currentCommand = null;
             }
 
             commandQueue.Clear();
