@@ -67,8 +67,7 @@ namespace DeviceService.Devices
 
         public static byte[] ShaHash(this Image image)
         {
-            var bytes = new byte[] { 1 };
-            bytes = (byte[])new ImageConverter().ConvertTo(image, bytes.GetType());
+            var bytes = (byte[])new ImageConverter().ConvertTo(image, typeof(byte[]));
 
             SHA256Managed sha = new SHA256Managed();
             return sha.ComputeHash(bytes);
@@ -88,9 +87,7 @@ namespace DeviceService.Devices
 
             var hashA = ShaHash(imageA);
             var hashB = ShaHash(imageB);
-            var equal = !hashA.Where((nextByte, index) => nextByte != hashB[index]).Any();
-
-            return equal;
+            return !hashA.Where((nextByte, index) => nextByte != hashB[index]).Any();
         }
 
         public static List<string> GetWebCameras()
@@ -103,21 +100,21 @@ namespace DeviceService.Devices
 
             try
             {
-                ICreateDevEnum cd = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(SystemDeviceEnum));
-                Guid s;
-                Guid p = VideoInputDevice;
-                cd.CreateClassEnumerator(ref p, out monikerEnum, 0);
-                IPropertyBag o;
-                s = typeof(IPropertyBag).GUID;
+                ICreateDevEnum deviceEnum = (ICreateDevEnum)Activator.CreateInstance(Type.GetTypeFromCLSID(SystemDeviceEnum));
+                Guid propertyBagId;
+                Guid category = VideoInputDevice;
+                deviceEnum.CreateClassEnumerator(ref category, out monikerEnum, 0);
+                IPropertyBag propertyBag;
+                propertyBagId = typeof(IPropertyBag).GUID;
                 if (monikerEnum != null)
                 {
                     while (monikerEnum.Next(1, monikers, IntPtr.Zero) == 0)
                     {
-                        monikers[0].BindToStorage(null, null, ref s, out source);
-                        o = (IPropertyBag)source;
-                        object val = "";
-                        o.Read("FriendlyName", ref val, IntPtr.Zero);
-                        webcams.Add((string)val);
+                        monikers[0].BindToStorage(null, null, ref propertyBagId, out source);
+                        propertyBag = (IPropertyBag)source;
+                        object friendlyName = "";
+                        propertyBag.Read("FriendlyName", ref friendlyName, IntPtr.Zero);
+                        webcams.Add((string)friendlyName);
                     }
                 }
             }
