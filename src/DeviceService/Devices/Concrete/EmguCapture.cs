@@ -66,7 +66,7 @@ namespace DeviceService.Devices
             if (frame.Bitmap != null)
             {
                 lastFrame = DateTime.Now;
-                FrameChanged?.Invoke(this, (Bitmap)frame.Bitmap);
+                FrameChanged?.Invoke(this, frame.Bitmap);
                 if (alertSent)
                 {
                     var message = $"Camera has come back online";
