@@ -61,10 +61,10 @@ namespace DeviceService.Devices
 				_serialPort = new SerialPort();
 				_serialPort.PortName = portName;
 				_serialPort.BaudRate = DefaultBaudRate;
-				_serialPort.Parity = Parity.None;
+				_serialPort.Parity = DefaultParity;
 				_serialPort.DataBits = DefaultDataBits;
-				_serialPort.StopBits = StopBits.One;
-				_serialPort.Handshake = Handshake.None;
+				_serialPort.StopBits = DefaultStopBits;
+				_serialPort.Handshake = DefaultHandshake;
 				_serialPort.ReadTimeout = ReadTimeout;
 				_serialPort.WriteTimeout = WriteTimeout;
 			}
