@@ -126,7 +126,7 @@ namespace DeviceService.Helpers
 
         public void RemoveRunnerCommand(string name)
         {
-            if (!runners.TryRemove(name, out var gw))
+            if (!runners.TryRemove(name, out _))
             {
                 logger.Error("Error removing runnerCommand " + name);
             }
