@@ -162,18 +162,18 @@ namespace DeviceService.Devices
 
         private string GetStatus()
         {
-            string Status = string.Empty;
+            string status = string.Empty;
             ERROR_ID retval = RBA_API.ProcessMessage(MESSAGE_ID.ID_CMD_GETSTATUS);
             if (retval == ERROR_ID.PP_ERR_OK)
             {
-                Status = RBA_API.GetParam(PARAMETER_ID.ID_PP_STATUS);
-                ingenicoLogger.Debug(string.Format("{0} GetStatus() {1} => {2}", deviceName, retval, Status));
+                status = RBA_API.GetParam(PARAMETER_ID.ID_PP_STATUS);
+                ingenicoLogger.Debug(string.Format("{0} GetStatus() {1} => {2}", deviceName, retval, status));
             }
             else
             {
                 ingenicoLogger.Error(string.Format("{0} GetStatus() returned an Error {1}", deviceName, retval));
             }
-            return Status;
+            return status;
         }
 
         private void RunStatusMonitor()
@@ -437,7 +437,7 @@ namespace DeviceService.Devices
                     int length;
                     while ((length = RBA_API.GetTagParamLen(msgID)) > 0)
                     {
-                        int bytes = RBA_API.GetTagParam(msgID, out data);
+                        int tag = RBA_API.GetTagParam(msgID, out data);
                         string stringDataHex = ByteArrayToString(data);
                         List<string> tagList = new List<string>();
 
@@ -484,54 +484,54 @@ namespace DeviceService.Devices
                         tagList.Add("9F10");
                         tagList.Add("9F5B");
                         tagList.Add("9F41");
-                        if (bytes.ToString("X2") == "57")
+                        if (tag.ToString("X2") == "57")
                         {
                             emvCardData.Track2Masked = ByteArrayToString(data);
                             emvCardData.Track2Masked = ";" + emvCardData.Track2Masked.Replace("D", "=").Replace("F", "?");
                             emvCardData.Track2Masked = (!emvCardData.Track2Masked.EndsWith("?")) ? emvCardData.Track2Masked += "?" : emvCardData.Track2Masked;
                         }
-                        if (bytes.ToString("X2") == "FF1F")
+                        if (tag.ToString("X2") == "FF1F")
                         {
                             emvCardData.Track2 = ASCIIEncoding.ASCII.GetString(data);
                         }
-                        if (bytes.ToString("X2") == "FF20")
+                        if (tag.ToString("X2") == "FF20")
                         {
                             emvCardData.KeyTransmissionBlock = ASCIIEncoding.ASCII.GetString(data);
                         }
-                        if (bytes.ToString("X2") == "FF21")
+                        if (tag.ToString("X2") == "FF21")
                         {
                             emvCardData.KeySerialNumber = ASCIIEncoding.ASCII.GetString(data);
                         }
-                        if (bytes.ToString("X2") == "1003")
+                        if (tag.ToString("X2") == "1003")
                         {
                             tmv_outcome = ASCIIEncoding.ASCII.GetString(data);
                         }
-                        if (bytes.ToString("X2") == "1010")
+                        if (tag.ToString("X2") == "1010")
                         {
                             errorMessage = ASCIIEncoding.ASCII.GetString(data);
                         }
-                        if (bytes.ToString("X2") == "1012")
+                        if (tag.ToString("X2") == "1012")
                         {
                             error_code = ASCIIEncoding.ASCII.GetString(data);
                         }
-                        if (tagList.Contains(bytes.ToString("X2")))
+                        if (tagList.Contains(tag.ToString("X2")))
                         {
-                            if (bytes.ToString("X2") == "50")
+                            if (tag.ToString("X2") == "50")
                             {
                                 emvCardData.Application = ASCIIEncoding.ASCII.GetString(data);
                             }
-                            if(bytes.ToString("X2") == "9F06")
+                            if(tag.ToString("X2") == "9F06")
                             {
                                 emvCardData.Aid = ByteArrayToString(data);
                                 emvCardData.Brand = cardBrandLookup.Where(x => emvCardData.Aid.StartsWith(x.Key)).Select(x => x.Value).FirstOrDefault() ?? "UNKNOWN";
                             }
-                            emvCardData.EmvTags += bytes.ToString("X2") + length.ToString("X2") + stringDataHex;
+                            emvCardData.EmvTags += tag.ToString("X2") + length.ToString("X2") + stringDataHex;
                         }
                         else
                         {
-                            ingenicoLogger.Debug(bytes.ToString("X2") + " Excluded");
+                            ingenicoLogger.Debug(tag.ToString("X2") + " Excluded");
                         }
-                        ingenicoLogger.Debug("Tag " + bytes.ToString("X2") + " Length = " + length.ToString());
+                        ingenicoLogger.Debug("Tag " + tag.ToString("X2") + " Length = " + length.ToString());
                     }
                     if (error_code.Equals("04"))
                     {
