@@ -52,7 +52,7 @@ namespace DeviceService
 
         public static List<Dictionary<string, object>> FindPnPDevice(string name, string searchValue)
         {
-            List<Dictionary<string, object>> l = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> pnpDevices = new List<Dictionary<string, object>>();
 
             try
             {
@@ -60,7 +60,7 @@ namespace DeviceService
                 {
                     logger.Info("Attempting to query Win32_PnPEntity for " + name + " = " + searchValue);
 
-                    l = usbDevices.Get().Cast<System.Management.ManagementObject>().Where(p => p.GetPropertyValue(name).ToString().Contains(searchValue)).ToList().Select(p =>
+                    pnpDevices = usbDevices.Get().Cast<System.Management.ManagementObject>().Where(p => p.GetPropertyValue(name).ToString().Contains(searchValue)).ToList().Select(p =>
                     {
                         var deviceInfo = p.Properties.Cast<System.Management.PropertyData>().ToDictionary(x => x.Name, x => x.Value);
 
@@ -86,7 +86,7 @@ namespace DeviceService
                 logger.Error(ex, "An unhandled exception has occurred while trying to find USB PnP devices");
             }
 
-            return l;
+            return pnpDevices;
         }
 
         public string CreateDeviceServiceAlert(string subject, string body = "")
