@@ -20,11 +20,11 @@ namespace DeviceService
 
                 if (Network != null)
                 {
-                    var _AddrInfo = Network.GetPhysicalAddress();
+                    var physicalAddress = Network.GetPhysicalAddress();
 
-                    if (_AddrInfo != null)
+                    if (physicalAddress != null)
                     {
-                        MAC = _AddrInfo.ToString();
+                        MAC = physicalAddress.ToString();
                     }
                     else
                     {
