@@ -20,7 +20,7 @@ namespace DeviceService.Devices
 
         private void SensorBoard_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "CurrentDoorState" && IsDoorOpen != sensorBoard.CurrentDoorState)
+            if (e.PropertyName == nameof(VE1015234.CurrentDoorState) && IsDoorOpen != sensorBoard.CurrentDoorState)
             {
                 if (IsDoorOpen == true)
                 {
