@@ -55,7 +55,7 @@ namespace DeviceService
 
             var ip = host.AddressList.FirstOrDefault(p => p.AddressFamily == AddressFamily.InterNetwork);
 
-            return ip.ToString();
+            return ip?.ToString() ?? "NOT CONNECTED";
         }
 
         public static long GetTeamViewerId()
