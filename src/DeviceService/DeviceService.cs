@@ -60,11 +60,11 @@ namespace DeviceService
                 {
                     logger.Info("Attempting to query Win32_PnPEntity for " + name + " = " + searchValue);
 
-                    pnpDevices = usbDevices.Get().Cast<System.Management.ManagementObject>().Where(p => p.GetPropertyValue(name).ToString().Contains(searchValue)).ToList().Select(p =>
+                    pnpDevices = usbDevices.Get().Cast<System.Management.ManagementObject>().Where(p => p.GetPropertyValue(name)?.ToString().Contains(searchValue) == true).ToList().Select(p =>
                     {
                         var deviceInfo = p.Properties.Cast<System.Management.PropertyData>().ToDictionary(x => x.Name, x => x.Value);
 
-                        System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(deviceInfo["Caption"]?.ToString(), @"COM(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(deviceInfo["Caption"]?.ToString() ?? string.Empty, @"COM(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                         string port = string.Empty;
                         if (match.Success)
