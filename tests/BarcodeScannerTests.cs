@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using DeviceService.Devices;
 using Xunit;
@@ -12,13 +13,16 @@ namespace DeviceService.Tests
         public void FindPnPDeviceTakesThePortFromTheCaptionOfEachMatchingDevice()
         {
             Hardware.Listing(@"USB\VID_1EAB&PID_1D06\1|USB Serial Device (COM7)", @"USB\VID_1EAB&PID_1D06\2|Newland HID scanner", @"USB\VID_05E0&PID_1701\3|USB Serial Device (COM8)");
+            // an entity with no DeviceID, and a match with no Caption
+            File.AppendAllLines("Win32_PnPEntity.txt", new[] { "DeviceID\tCaption=USB Root Hub", "DeviceID=USB\\VID_1EAB&PID_1D06\\4\tCaption" });
 
             var found = DeviceService.FindPnPDevice("DeviceID", @"USB\VID_1EAB&PID_1D06");
 
-            Assert.Equal(2, found.Count);
+            Assert.Equal(3, found.Count);
             Assert.Equal("COM7", found[0]["Port"]);
             Assert.Equal("USB Serial Device (COM7)", found[0]["Caption"]);
             Assert.Equal("", found[1]["Port"]);
+            Assert.Equal("", found[2]["Port"]);
         }
 
         [Theory]
@@ -35,9 +39,12 @@ namespace DeviceService.Tests
                 var scans = new BlockingCollection<string>();
                 scanner.BarcodeScanned += (s, code) => scans.Add(code);
                 service.AddDevice(scanner);
+                service.StopAll(); // never started: nothing to stop
                 service.StartAll();
 
-                pair.Send("0123456789\r\n");
+                pair.Send("01234");
+                Thread.Sleep(200);
+                pair.Send("56789\r\n");
                 Assert.True(scans.TryTake(out var code, 3000));
                 Assert.Equal("0123456789", code);
                 Assert.True(scanner.Status());

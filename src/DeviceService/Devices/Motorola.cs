@@ -29,6 +29,7 @@ namespace DeviceService.Devices
         public event EventHandler<string> BarcodeScanned;
 
         private DateTime lastBarcodeScanned = DateTime.MinValue;
+        private string barcodeBuffer = string.Empty;
         private TimeSpan timeoutBetweenScans = TimeSpan.FromSeconds(1);
         public Motorola()
         {
@@ -116,7 +117,7 @@ namespace DeviceService.Devices
 
         public override void Stop()
         {
-            cts.Cancel();
+            cts?.Cancel();
 
             foreach (SerialPort port in serialPorts)
             {
@@ -147,8 +148,15 @@ namespace DeviceService.Devices
             {
                 SerialPort sp = (SerialPort)sender;
                 byte[] data = new byte[sp.BytesToRead];
-                sp.Read(data, 0, sp.BytesToRead);
-                string barcode = System.Text.Encoding.ASCII.GetString(data).Replace("\r\n", String.Empty);
+                int read = sp.Read(data, 0, data.Length);
+                barcodeBuffer += System.Text.Encoding.ASCII.GetString(data, 0, read);
+                if (!barcodeBuffer.EndsWith("\r\n"))
+                {
+                    return; // the barcode's CR LF suffix has not arrived yet
+                }
+
+                string barcode = barcodeBuffer.Replace("\r\n", String.Empty);
+                barcodeBuffer = string.Empty;
                 var now = DateTime.Now;
 
                 logger.Info($"The {deviceName} read: {barcode} @ {now.ToLongDateString()}");

@@ -21,6 +21,7 @@ namespace DeviceService.Devices
         private const StopBits DefaultStopBits = StopBits.One;
 
         private DateTime lastBarcodeScanned = DateTime.MinValue;
+        private string barcodeBuffer = string.Empty;
         private TimeSpan timeoutBetweenScans = new TimeSpan(0, 0, 1);
 
         public event EventHandler<string> BarcodeScanned;
@@ -107,10 +108,11 @@ namespace DeviceService.Devices
         {
             try
             {
-                byte[] buffer = Encoding.ASCII.GetBytes(sp.ReadExisting()); // read the serial port buffer
+                byte[] buffer = Encoding.ASCII.GetBytes(barcodeBuffer += sp.ReadExisting()); // read the serial port buffer
 
-                if (buffer.Length > 0)
+                if (barcodeBuffer.EndsWith("\r\n")) // else the barcode's CR LF suffix has not arrived yet
                 {
+                    barcodeBuffer = string.Empty;
                     string upcReceived = Encoding.ASCII.GetString(buffer).Replace("\r\n", string.Empty);
                     var timeReceived = DateTime.Now;
 

@@ -27,6 +27,7 @@ namespace DeviceService.Devices
         private const StopBits DefaultStopBits = StopBits.One;
 
         private DateTime lastBarcodeScanned = DateTime.MinValue;
+        private string barcodeBuffer = string.Empty;
         private TimeSpan timeoutBetweenScans = new TimeSpan(0, 0, 1);
 
         public event EventHandler<string> BarcodeScanned;
@@ -128,7 +129,7 @@ namespace DeviceService.Devices
 
         public override void Stop()
         {
-            cts.Cancel();
+            cts?.Cancel();
 
             foreach (var port in serialPorts)
             {
@@ -160,9 +161,15 @@ namespace DeviceService.Devices
             {
                 var port = (SerialPort)sender;
                 byte[] buffer = new byte[port.BytesToRead];
-                port.Read(buffer, 0, port.BytesToRead);
+                int read = port.Read(buffer, 0, buffer.Length);
+                barcodeBuffer += Encoding.ASCII.GetString(buffer, 0, read);
+                if (!barcodeBuffer.EndsWith("\r\n"))
+                {
+                    return; // the barcode's CR LF suffix has not arrived yet
+                }
 
-                string upcReceived = Encoding.ASCII.GetString(buffer).Replace("\r\n", string.Empty);
+                string upcReceived = barcodeBuffer.Replace("\r\n", string.Empty);
+                barcodeBuffer = string.Empty;
                 var timeReceived = DateTime.Now;
 
                 logger.Info($"The {deviceName} read: {upcReceived} @ {timeReceived.ToLongDateString()}");
