@@ -104,6 +104,7 @@ namespace DeviceService.Devices
                 Guid propertyBagId;
                 Guid category = VideoInputDevice;
                 deviceEnum.CreateClassEnumerator(ref category, out monikerEnum, 0);
+                Marshal.ReleaseComObject(deviceEnum);
                 IPropertyBag propertyBag;
                 propertyBagId = typeof(IPropertyBag).GUID;
                 if (monikerEnum != null)
@@ -115,6 +116,9 @@ namespace DeviceService.Devices
                         object friendlyName = "";
                         propertyBag.Read("FriendlyName", ref friendlyName, IntPtr.Zero);
                         webcams.Add((string)friendlyName);
+                        Marshal.ReleaseComObject(source);
+                        source = null;
+                        Marshal.ReleaseComObject(monikers[0]);
                     }
                 }
             }
@@ -129,7 +133,11 @@ namespace DeviceService.Devices
                     Marshal.ReleaseComObject(source);
                     source = null;
                 }
-                monikerEnum = null;
+                if (monikerEnum != null)
+                {
+                    Marshal.ReleaseComObject(monikerEnum);
+                    monikerEnum = null;
+                }
                 monikers = null;
             }
 

@@ -63,10 +63,11 @@ namespace DeviceService.Devices
         {
             videoCapture.Retrieve(frame);
 
-            if (frame.Bitmap != null)
+            var bitmap = frame.Bitmap;
+            if (bitmap != null)
             {
                 lastFrame = DateTime.Now;
-                FrameChanged?.Invoke(this, frame.Bitmap);
+                FrameChanged?.Invoke(this, bitmap);
                 if (alertSent)
                 {
                     var message = $"Camera has come back online";
