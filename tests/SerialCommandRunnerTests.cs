@@ -84,6 +84,15 @@ namespace DeviceService.Tests
         }
 
         [Fact]
+        public void NullCommandDoesNotStopTheRunner()
+        {
+            runner.SubmitCommand(null);
+            runner.SubmitCommand(new Command("INFO", 2000));
+
+            Assert.Equal("INFO", Read(4));
+        }
+
+        [Fact]
         public void CommandsSubmittedFromSeveralThreadsAllRun()
         {
             runner.setCommandDelay(1);

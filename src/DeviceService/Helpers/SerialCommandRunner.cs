@@ -49,7 +49,7 @@ namespace DeviceService.Helpers
                 {
                     if (commandQueue.TryDequeue(out var command))
                     {
-                        serialLogger.Debug($"CommandRunner => {command.GetType()} Queue {commandQueue.Count}");
+                        serialLogger.Debug($"CommandRunner => {command?.GetType()} Queue {commandQueue.Count}");
                         ExecuteCommand(command);
                     }
                     else
@@ -154,7 +154,7 @@ namespace DeviceService.Helpers
             }
             else
             {
-                serialLogger.Debug($"Execute Command Error {currentCommand.GetType()} is not null");
+                serialLogger.Debug($"Execute Command Error {currentCommand?.GetType()} is not null");
             }
         }
 

@@ -70,10 +70,8 @@ namespace DeviceService.Helpers
 
         public void Complete(bool success)
         {
-            if (!complete)
+            if (!Interlocked.Exchange(ref complete, true))
             {
-                complete = true;
-
                 if (timeout > 0)
                 {
                     timer.Elapsed -= Timer_Elapsed;
