@@ -163,6 +163,7 @@ namespace DeviceService.Devices
             catch (Exception ex)
             {
                 logger.Error(ex, "An unhandled exception has occurred with the Heartland E3 MSR (HPS-E3-M1) while reading a card");
+                CardReadError?.Invoke(this, CardReadErrorTypes.MSR_READ_FAILURE);
             }
         }
 
