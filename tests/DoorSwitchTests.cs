@@ -32,5 +32,21 @@ namespace DeviceService.Tests
             Assert.Equal(new[] { "opened", "DoorOpened", "closed", "DoorClosed" }, events);
             Assert.False(doorSwitch.IsDoorOpen);
         }
+
+        [Fact]
+        public void DoorAlreadyOpenAtStartIsOpenAndItsClosingIsRaised()
+        {
+            var service = new DeviceService();
+            var board = new VE1015234 { CurrentDoorState = true };
+            service.AddDevice(board);
+            var doorSwitch = DoorSwitch.Factory(Hardware.Settings("DEVICES_DOORSWITCH=ve1015234"), service);
+            var closed = 0;
+            doorSwitch.DoorClosed += (s, e) => closed++;
+            doorSwitch.Start();
+
+            Assert.True(doorSwitch.IsDoorOpen);
+            board.CurrentDoorState = false;
+            Assert.Equal(1, closed);
+        }
     }
 }

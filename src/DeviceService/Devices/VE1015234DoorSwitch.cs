@@ -39,6 +39,7 @@ namespace DeviceService.Devices
 
         public override void Start()
         {
+            IsDoorOpen = sensorBoard.CurrentDoorState;
             sensorBoard.PropertyChanged += SensorBoard_PropertyChanged;
         }
 
