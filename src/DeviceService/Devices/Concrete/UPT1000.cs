@@ -97,7 +97,7 @@ namespace DeviceService.Devices
 
 		public override void Stop()
 		{
-			serialCommandRunner.Stop();
+			serialCommandRunner?.Stop();
 			if (_serialPort.IsOpen)
 			{
 				try
