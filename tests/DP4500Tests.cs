@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using DeviceService.Devices;
 using DPUruNet;
 using Xunit;
@@ -40,6 +41,33 @@ namespace DeviceService.Tests
             finally
             {
                 service.StopAll();
+                Reader.Attached.Remove(reader);
+            }
+        }
+
+        [Fact]
+        public void ReaderIsNotLeftCapturingWhenStopComesBeforeStartOrWhileThePollerOpensIt()
+        {
+            var reader = new Reader("U.are.U 4500", 500);
+            Reader.Attached.Add(reader);
+            try
+            {
+                var scanner = new DP4500(Hardware.Settings());
+                var scans = 0;
+                scanner.FingerprintScanned += (s, data) => scans++;
+                scanner.Stop(); // never started: nothing to stop
+                for (int i = 0; i < 1000 && scans == 0; i++)
+                {
+                    scanner.Start();
+                    Thread.SpinWait(i * 7 % 2000);
+                    scanner.Stop();
+                    Thread.Sleep(1);
+                    reader.PlaceFinger(new byte[] { 1 }, Constants.CaptureQuality.DP_QUALITY_GOOD);
+                }
+                Assert.Equal(0, scans);
+            }
+            finally
+            {
                 Reader.Attached.Remove(reader);
             }
         }

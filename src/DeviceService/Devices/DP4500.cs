@@ -16,6 +16,7 @@ namespace DeviceService.Devices
 
         private CancellationTokenSource cts;
         private TaskScheduler scheduler;
+        private Task poller;
 
         private const string deviceName = "DigitalPersona 4500";
 
@@ -123,12 +124,13 @@ namespace DeviceService.Devices
             cts = new CancellationTokenSource();
             scheduler = TaskScheduler.Default;
 
-            _ = Task.Factory.StartNew(CapturePoller, cts.Token, TaskCreationOptions.LongRunning, scheduler);
+            poller = Task.Factory.StartNew(CapturePoller, cts.Token, TaskCreationOptions.LongRunning, scheduler);
         }
 
         public override void Stop()
         {
-            cts.Cancel();
+            cts?.Cancel();
+            Task.WaitAny(poller ?? Task.CompletedTask); // the poller may be opening a reader: let it finish before releasing
 
             if (reader != null)
             {
